@@ -16,6 +16,7 @@ using Dralaren.GarmeNex.Support;
 using Dralaren.GarmeNex.MSControls;
 using Dralaren.GarmeNex.MSInterfaces;
 using PEDATASERVERLib;
+using MSSupport;
 
 namespace Dralaren.GarmeNex.MSLibraryPluginBase
 {
@@ -1024,7 +1025,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                 toolTips.Add("Information", localString.LString(ResIds.IDS_COLUMN_INFORMATION_TOOLTIP));
 
                 peCustomFieldsUserControl1.InitializeControl(customFields, customDataView, filterID,
-                    layoutDataTable, columnNames, toolTips, "");
+                    layoutDataTable, headers, toolTips, "");
 
                 peCustomFieldsUserControl1.AfterGridColPosChanged += new Infragistics.Win.UltraWinGrid.AfterColPosChangedEventHandler(AfterCustomFieldsColPosChanged);
             }

@@ -1,0 +1,146 @@
+using System;
+using System.Windows.Forms;
+
+using Infragistics.Win;
+
+namespace Dralaren.GarmeNex.MSControls
+{
+    /// <summary>
+    /// A caption and a text box.
+    /// </summary>
+    public class PELabeledTextBox : UserControl
+    {
+        public delegate void EnterPressedDelegate();
+
+        private Label label = new Label();
+
+        private TextBox textBox = new TextBox();
+
+        /// <summary>
+        /// Raised on every change of the text.
+        /// </summary>
+        public event EventHandler SettingValueChanged;
+
+        public event EnterPressedDelegate EnterPressed;
+
+        public PELabeledTextBox(string caption, string text, string key)
+        {
+            Name = key;
+            label.Text = caption;
+            label.AutoSize = true;
+            label.Dock = DockStyle.Left;
+            label.Padding = new Padding(0, 4, 0, 0);
+            textBox.Text = text;
+            textBox.Dock = DockStyle.Fill;
+            textBox.TextChanged += delegate
+            {
+                if (SettingValueChanged != null)
+                    SettingValueChanged(this, EventArgs.Empty);
+            };
+            textBox.KeyDown += TextBox_KeyDown;
+            Controls.Add(textBox);
+            Controls.Add(label);
+            Height = textBox.PreferredHeight;
+        }
+
+        public string TextToDisplay
+        {
+            get
+            {
+                return textBox.Text;
+            }
+            set
+            {
+                textBox.Text = value;
+            }
+        }
+
+        private void TextBox_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.KeyCode == Keys.Enter)
+            {
+                e.SuppressKeyPress = true;
+                if (EnterPressed != null)
+                    EnterPressed();
+            }
+        }
+    }
+
+    /// <summary>
+    /// The items of a PELabeledComboBox.
+    /// </summary>
+    public class PEListItems
+    {
+        private ComboBox comboBox;
+
+        internal PEListItems(ComboBox comboBox)
+        {
+            this.comboBox = comboBox;
+        }
+
+        public ValueListItem this[int index]
+        {
+            get
+            {
+                return (ValueListItem)comboBox.Items[index];
+            }
+        }
+
+        public void Clear()
+        {
+            comboBox.Items.Clear();
+        }
+    }
+
+    /// <summary>
+    /// A caption and a drop-down list.
+    /// </summary>
+    public class PELabeledComboBox : UserControl
+    {
+        private Label label = new Label();
+
+        private ComboBox comboBox = new ComboBox();
+
+        private PEListItems listItems;
+
+        public PELabeledComboBox(string caption, string key)
+        {
+            Name = key;
+            listItems = new PEListItems(comboBox);
+            label.Text = caption;
+            label.AutoSize = true;
+            label.Dock = DockStyle.Left;
+            label.Padding = new Padding(0, 4, 0, 0);
+            comboBox.DropDownStyle = ComboBoxStyle.DropDownList;
+            comboBox.Dock = DockStyle.Fill;
+            Controls.Add(comboBox);
+            Controls.Add(label);
+            Height = comboBox.PreferredHeight;
+        }
+
+        public PEListItems ListItems
+        {
+            get
+            {
+                return listItems;
+            }
+        }
+
+        public int SelectedIndex
+        {
+            get
+            {
+                return comboBox.SelectedIndex;
+            }
+            set
+            {
+                comboBox.SelectedIndex = value;
+            }
+        }
+
+        public void AddListItem(object dataValue, string displayText)
+        {
+            comboBox.Items.Add(new ValueListItem(dataValue, displayText));
+        }
+    }
+}

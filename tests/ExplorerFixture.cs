@@ -1,0 +1,65 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+
+using ExampleHost;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// The example's window on a fresh copy of the sample library, shown; helpers to reach the
+    /// explorer's parts as a user would.
+    /// </summary>
+    public class ExplorerFixture : IDisposable
+    {
+        public readonly string Folder;
+
+        public LibraryWindow Window;
+
+        public ExplorerFixture(bool api = false)
+        {
+            Folder = Path.Combine(Path.GetTempPath(), "library-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(Folder);
+            string sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SampleLibrary");
+            foreach (string file in Directory.GetFiles(sample))
+                File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
+            Open(api);
+        }
+
+        public void Open(bool api = false)
+        {
+            Window = new LibraryWindow(Folder, api);
+            Window.Show();
+            Pump();
+        }
+
+        public static void Pump()
+        {
+            for (int i = 0; i < 5; i++)
+                Application.DoEvents();
+        }
+
+        public T Field<T>(string name)
+        {
+            return (T)typeof(Dralaren.GarmeNex.MSLibraryPluginBase.PEVirtualLibraryExplorer)
+                .GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Window.Explorer);
+        }
+
+        public object Call(string name, params object[] args)
+        {
+            return typeof(Dralaren.GarmeNex.MSLibraryPluginBase.PEVirtualLibraryExplorer)
+                .GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public).Invoke(Window.Explorer, args);
+        }
+
+        public void Dispose()
+        {
+            if (!Window.IsDisposed)
+                Window.Close();
+            Window.Dispose();
+            Directory.Delete(Folder, true);
+        }
+    }
+}
