@@ -1,5 +1,7 @@
 using System;
+using System.Data;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 
@@ -52,6 +54,47 @@ namespace Tests
         {
             return typeof(Dralaren.GarmeNex.MSLibraryPluginBase.PEVirtualLibraryExplorer)
                 .GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public).Invoke(Window.Explorer, args);
+        }
+
+        /// <summary>
+        /// A user's click on the toolbar item with that caption, opening its drop-down first.
+        /// </summary>
+        public void Click(string caption)
+        {
+            ToolStrip strip = Window.Explorer.Controls.Cast<Control>().SelectMany(c => c.Controls.OfType<ToolStrip>()).Single();
+            foreach (ToolStripItem item in strip.Items)
+            {
+                ToolStripDropDownButton dropDown = item as ToolStripDropDownButton;
+                ToolStripItem child = dropDown == null ? null : dropDown.DropDownItems.Cast<ToolStripItem>().FirstOrDefault(i => i.Text == caption);
+                if (child != null)
+                {
+                    dropDown.ShowDropDown();
+                    child.PerformClick();
+                    dropDown.HideDropDown();
+                }
+                else if (item.Text == caption)
+                    item.PerformClick();
+                else
+                    continue;
+                Pump();
+                return;
+            }
+            throw new ArgumentException("No tool " + caption);
+        }
+
+        /// <summary>
+        /// Calls a control's protected event method, as the control does on a user's action.
+        /// </summary>
+        public static void Raise(Control control, string method, EventArgs e)
+        {
+            control.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { e.GetType() }, null)
+                .Invoke(control, new object[] { e });
+            Pump();
+        }
+
+        public DataRow LayoutRow(string libraryID)
+        {
+            return Window.Storage.GetDataTable("LibraryExplorerLayout").Rows.Find(libraryID);
         }
 
         public void Dispose()

@@ -5,6 +5,7 @@ using System.Windows.Forms;
 
 using Dralaren.GarmeNex.MSControls;
 using Dralaren.GarmeNex.MSLibraryPluginBase;
+using Dralaren.GarmeNex.Support;
 using Xunit;
 
 namespace Tests
@@ -36,7 +37,7 @@ namespace Tests
                 Assert.Equal(f.Window.Definition["Name"], f.Field<Control>("libraryNameLabel").Text);
                 Assert.Equal(new[] { "Name:160", "Sample ID:100", "Date Modified:140" }, Headers(f));
                 Assert.Equal(new[] { "Acetone.sp", "Benzene.sp", "Ethanol.sp", "Water.sp" }, Column(f, "Name"));
-                Assert.Equal(new[] { "A-0203", "B-0042", "E-0102", "W-0001" }, Column(f, "Sample ID"));
+                Assert.Equal(new[] { "S-0203", "S-0042", "S-0102", "S-0001" }, Column(f, "Sample ID"));
                 Assert.True(List(f).Items[0].ImageIndex >= 0);
 
                 ComboBox combo = f.Field<PELabeledComboBox>("findComboBox").Controls.OfType<ComboBox>().Single();
@@ -46,6 +47,109 @@ namespace Tests
                 Assert.Equal(560, split.SplitterDistance);
                 Assert.False(split.Panel2Collapsed);
             }
+        }
+
+        private static MenuItem MenuItem(Menu menu, string text)
+        {
+            return menu.MenuItems.Cast<MenuItem>().Single(m => m.Text == text);
+        }
+
+        private static Menu BodyMenu(ExplorerFixture f)
+        {
+            ExplorerFixture.Raise(List(f), "OnMouseDown", new MouseEventArgs(MouseButtons.Right, 1, 5, 60, 0));
+            return List(f).ContextMenu;
+        }
+
+        private static void ClickHeader(ExplorerFixture f, string name)
+        {
+            ExplorerFixture.Raise(List(f), "OnColumnClick", new ColumnClickEventArgs(List(f).Columns.IndexOfKey(name)));
+        }
+
+        [Fact]
+        public void ViewStyleIsShownCheckedInBothMenusAndStored()
+        {
+            using (ExplorerFixture f = new ExplorerFixture())
+            {
+                string id = (string)f.Window.Definition["ID"];
+                f.Click("Icons");
+                Assert.Equal(View.LargeIcon, List(f).View);
+                Assert.Equal((int)PEViewStyle.Icons, f.LayoutRow(id)["Library View Style"]);
+                Assert.Equal((int)PEViewStyle.Icons, f.LayoutRow("Default")["Library View Style"]);
+                Assert.True(MenuItem(BodyMenu(f), "Icons").Checked);
+                Assert.False(MenuItem(BodyMenu(f), "Details").Checked);
+
+                MenuItem(BodyMenu(f), "Thumbnails").PerformClick();
+                ExplorerFixture.Pump();
+                ImageList large = f.Field<ImageList>("largeImageList");
+                Assert.Equal(new System.Drawing.Size(64, 64), large.ImageSize);
+                System.Drawing.Bitmap thumbnail = (System.Drawing.Bitmap)large.Images[List(f).Items[0].ImageIndex];
+                Assert.Contains(Enumerable.Range(0, 64).SelectMany(x => Enumerable.Range(0, 64).Select(y => thumbnail.GetPixel(x, y))),
+                    c => c.B > 200 && c.R < 100);
+                ToolStripDropDownButton view = (ToolStripDropDownButton)f.Window.Explorer.Controls.Cast<Control>()
+                    .SelectMany(c => c.Controls.OfType<ToolStrip>()).Single().Items.Cast<ToolStripItem>().Single(i => i.Text == "View");
+                view.ShowDropDown();
+                Assert.Equal(new[] { "Thumbnails" }, view.DropDownItems.Cast<ToolStripMenuItem>().Where(i => i.Checked).Select(i => i.Text));
+                view.HideDropDown();
+
+                f.Window.Close();
+                f.Open();
+                Assert.Equal(View.LargeIcon, List(f).View);
+                Assert.Equal(new System.Drawing.Size(64, 64), f.Field<ImageList>("largeImageList").ImageSize);
+                f.Window.Explorer.SetListViewStyle(PEViewStyle.List);
+                Assert.Equal(View.List, List(f).View);
+            }
+        }
+
+        [Fact]
+        public void HeaderClickAndArrangeIconsBySortInLibraryAndFindResults()
+        {
+            using (ExplorerFixture f = new ExplorerFixture())
+            {
+                ClickHeader(f, "Sample ID");
+                Assert.Equal(new[] { "S-0001", "S-0042", "S-0102", "S-0203" }, Column(f, "Sample ID"));
+                ClickHeader(f, "Sample ID");
+                Assert.Equal(new[] { "S-0203", "S-0102", "S-0042", "S-0001" }, Column(f, "Sample ID"));
+                Menu arrange = MenuItem(BodyMenu(f), "Arrange Icons By");
+                Assert.Equal(new[] { "Sample ID" }, arrange.MenuItems.Cast<MenuItem>().Where(m => m.Checked).Select(m => m.Text));
+                MenuItem(arrange, "Sample ID").PerformClick();
+                Assert.Equal(new[] { "S-0203", "S-0102", "S-0042", "S-0001" }, Column(f, "Sample ID"));
+                MenuItem(MenuItem(BodyMenu(f), "Arrange Icons By"), "Name").PerformClick();
+                Assert.Equal(new[] { "Acetone.sp", "Benzene.sp", "Ethanol.sp", "Water.sp" }, Column(f, "Name"));
+
+                f.Field<PELabeledTextBox>("findTextBox").TextToDisplay = "S-0?0";
+                f.Click("Find");
+                Assert.Equal(new[] { "S-0001", "S-0102", "S-0203" }, Column(f, "Sample ID").OrderBy(n => n));
+                ClickHeader(f, "Sample ID");
+                Assert.Equal(new[] { "S-0001", "S-0102", "S-0203" }, Column(f, "Sample ID"));
+                ClickHeader(f, "Sample ID");
+                Assert.Equal(new[] { "S-0203", "S-0102", "S-0001" }, Column(f, "Sample ID"));
+                Assert.True(MenuItem(MenuItem(BodyMenu(f), "Arrange Icons By"), "Sample ID").Checked);
+
+                f.Window.Close();
+                f.Open();
+                Assert.True(MenuItem(MenuItem(BodyMenu(f), "Arrange Icons By"), "Name").Checked);
+            }
+        }
+
+        [Fact]
+        public void RowSorterOrdersByValueTypeAndCustomTextWithMissingValuesFirst()
+        {
+            DataSet data = ExampleHost.LibraryPlugin.ReadFolder(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SampleLibrary"));
+            DataTable details = data.Tables["LibraryDetails"];
+            details.Rows.Find("Water.sp")["FileSize"] = 99L;
+            details.Rows.Find("Acetone.sp")["FileSize"] = 100L;
+            details.Rows.Find("Benzene.sp")["FileSize"] = 1000L;
+            details.Rows.Find("Ethanol.sp")["FileSize"] = 9L;
+            data.Tables["LibraryCustomParameters"].Select("ID = 'Ethanol.sp' AND Property = 'Sample ID'")[0].Delete();
+            RowSorter sorter = new RowSorter(data);
+            Func<string[]> names = () => Enumerable.Range(0, sorter.Count).Select(i => (string)sorter.Item<DataRow>(i)["Name"]).ToArray();
+
+            sorter.Sort("FileSize");
+            Assert.Equal(new[] { "Ethanol.sp", "Water.sp", "Acetone.sp", "Benzene.sp" }, names());
+            sorter.SortAscending = false;
+            Assert.Equal(new[] { "Benzene.sp", "Acetone.sp", "Water.sp", "Ethanol.sp" }, names());
+            sorter.SortColumn = "Sample ID";
+            Assert.Equal(new[] { "Ethanol.sp", "Water.sp", "Benzene.sp", "Acetone.sp" }, names());
         }
     }
 }

@@ -988,7 +988,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                             sortColumn = sortedFindViewRows.SortColumn;
                         else
                             sortColumn = sortedLibraryViewRows.SortColumn;
-                        mnuColumn.Checked = mnuColumn.Tag == sortColumn;
+                        mnuColumn.Checked = (string)mnuColumn.Tag == sortColumn;
 						mnuArrangeIconsBy.MenuItems.Add(mnuColumn);
 					}
 				}

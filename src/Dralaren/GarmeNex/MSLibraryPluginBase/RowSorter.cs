@@ -39,6 +39,9 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
             }
             set
             {
+                // Another column sorts ascending first.
+                if (value != sortColumn)
+                    sortAscending = true;
                 sortColumn = value;
                 sorted = false;
             }
