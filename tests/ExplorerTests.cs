@@ -151,5 +151,68 @@ namespace Tests
             sorter.SortColumn = "Sample ID";
             Assert.Equal(new[] { "Ethanol.sp", "Water.sp", "Benzene.sp", "Acetone.sp" }, names());
         }
+
+        private static DataRow ColumnRow(ExplorerFixture f, string libraryID, string column)
+        {
+            return f.Window.Storage.GetDataTable("LibraryExplorerColumnLayout")
+                .Select(String.Format("LibraryID = '{0}' AND ColumnName = '{1}'", libraryID, column))[0];
+        }
+
+        [Fact]
+        public void HeaderRightClickChoosesColumnsAndStoresThem()
+        {
+            using (ExplorerFixture f = new ExplorerFixture())
+            {
+                string id = (string)f.Window.Definition["ID"];
+                PEListView list = List(f);
+                Message press = Message.Create(list.Handle, 0x0210, (IntPtr)0x0204, (IntPtr)((5 << 16) | 40));
+                list.GetType().GetMethod("WndProc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(list, new object[] { press });
+                Menu chooser = list.ContextMenu;
+                Assert.Equal(new[] { "Name", "Sample ID", "Date Modified" }, chooser.MenuItems.Cast<MenuItem>().Where(m => m.Checked).Select(m => m.Text));
+                Assert.Equal(6, chooser.MenuItems.Count);
+
+                MenuItem(chooser, "Name").PerformClick();
+                MenuItem(chooser, "Sample ID").PerformClick();
+                MenuItem(chooser, "Size").PerformClick();
+                Assert.Equal(new[] { "Name:160", "Date Modified:140", "Size:80" }, Headers(f));
+                Assert.False(MenuItem(chooser, "Sample ID").Checked);
+                Assert.True(MenuItem(chooser, "Size").Checked);
+                Assert.Equal((int)ColumnVisibility.Visible, ColumnRow(f, id, "Name")["Visible"]);
+                Assert.Equal((int)ColumnVisibility.Hidden, ColumnRow(f, id, "Sample ID")["Visible"]);
+                Assert.Equal((int)ColumnVisibility.HiddenVisible, ColumnRow(f, id, "FileSize")["Visible"]);
+                Assert.Equal(new[] { "1075", "1065", "1134", "1155" }, Column(f, "FileSize"));
+
+                Assert.Contains("Details", BodyMenu(f).MenuItems.Cast<MenuItem>().Select(m => m.Text));
+            }
+        }
+
+        [Fact]
+        public void WidthsAndSplitterAreStoredUntilCloseAndShownAfterARestart()
+        {
+            using (ExplorerFixture f = new ExplorerFixture())
+            {
+                string id = (string)f.Window.Definition["ID"];
+                List(f).Columns["Sample ID"].Width = 123;
+                Assert.Equal(123, ColumnRow(f, id, "Sample ID")["Width"]);
+                Assert.Equal(123, ColumnRow(f, "Default", "Sample ID")["Width"]);
+
+                SplitContainer split = f.Field<SplitContainer>("splitContainer1");
+                split.SplitterDistance = 500;
+                Assert.Equal(560, f.LayoutRow(id)["Splitter Distance"]);
+                ExplorerFixture.Raise(split, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 502, 50, 0));
+                split.SplitterDistance = 480;
+                Assert.Equal(480, f.LayoutRow(id)["Splitter Distance"]);
+                Assert.Equal(480, f.LayoutRow("Default")["Splitter Distance"]);
+                f.Window.Explorer.Close();
+                split.SplitterDistance = 450;
+                Assert.Equal(480, f.LayoutRow(id)["Splitter Distance"]);
+
+                f.Window.Close();
+                f.Open();
+                Assert.Equal(new[] { "Name:160", "Sample ID:123", "Date Modified:140" }, Headers(f));
+                Assert.Equal(480, f.Field<SplitContainer>("splitContainer1").SplitterDistance);
+            }
+        }
     }
 }
