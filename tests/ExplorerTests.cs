@@ -214,5 +214,79 @@ namespace Tests
                 Assert.Equal(480, f.Field<SplitContainer>("splitContainer1").SplitterDistance);
             }
         }
+
+        private static ToolStripItem Tool(ExplorerFixture f, string caption)
+        {
+            return f.Window.Explorer.Controls.Cast<Control>().SelectMany(c => c.Controls.OfType<ToolStrip>()).Single()
+                .Items.Cast<ToolStripItem>().Single(i => i.Text == caption);
+        }
+
+        private static void Find(ExplorerFixture f, string text, int comboIndex)
+        {
+            f.Field<PELabeledTextBox>("findTextBox").TextToDisplay = text;
+            f.Field<PELabeledComboBox>("findComboBox").SelectedIndex = comboIndex;
+            TextBox box = f.Field<PELabeledTextBox>("findTextBox").Controls.OfType<TextBox>().Single();
+            ExplorerFixture.Raise(box, "OnKeyDown", new KeyEventArgs(Keys.Enter));
+        }
+
+        [Fact]
+        public void FindShowsEachMatchOnceLocksTheSearchAndClearGivesTheLibraryBack()
+        {
+            using (ExplorerFixture f = new ExplorerFixture())
+            {
+                PELabeledTextBox box = f.Field<PELabeledTextBox>("findTextBox");
+                Assert.False(Tool(f, "Find").Enabled);
+                box.TextToDisplay = "*t*";
+                Assert.True(Tool(f, "Find").Enabled);
+                f.Click("Find");
+                Assert.Equal(new[] { "Acetone.sp", "Ethanol.sp", "Water.sp" }, Column(f, "Name").OrderBy(n => n));
+                Assert.Equal("Find: *t*", f.Field<Control>("libraryNameLabel").Text);
+                Assert.Equal(new[] { "Name", "Sample ID", "Date Modified", "Size", "Type", "Date Created" },
+                    List(f).Columns.Cast<ColumnHeader>().Select(c => c.Text));
+                PECustomFieldsUserControl pane = f.Field<PECustomFieldsUserControl>("peCustomFieldsUserControl1");
+                Assert.Equal(List(f).Items[0].Text, pane.Caption);
+                Assert.False(box.Enabled);
+                Assert.False(f.Field<PELabeledComboBox>("findComboBox").Enabled);
+                Assert.False(Tool(f, "Find").Enabled);
+                Assert.False(Tool(f, "Admin").Enabled);
+
+                f.Click("Clear");
+                Assert.Equal("library", f.Field<Control>("libraryNameLabel").Text.Substring(0, 7));
+                Assert.Equal(new[] { "Name:160", "Sample ID:100", "Date Modified:140" }, Headers(f));
+                Assert.Equal(4, List(f).VirtualListSize);
+                Assert.True(box.Enabled && Tool(f, "Find").Enabled && Tool(f, "Admin").Enabled);
+                Assert.False(Tool(f, "Clear").Enabled);
+            }
+        }
+
+        [Fact]
+        public void WildcardsMatchAnywhereInAnyCaseAndABadPatternMatchesNothing()
+        {
+            using (ExplorerFixture f = new ExplorerFixture())
+            {
+                string[][] cases =
+                {
+                    new[] { "s-0*2", "2", "Acetone.sp Benzene.sp Ethanol.sp" },
+                    new[] { "1", "0", "Acetone.sp Benzene.sp Ethanol.sp Water.sp" },
+                    new[] { "S-00?1", "2", "Water.sp" },
+                    new[] { "0.0", "2", "" },
+                    new[] { ".sp", "1", "Acetone.sp Benzene.sp Ethanol.sp Water.sp" },
+                    new[] { "ETHANOL", "1", "Ethanol.sp" },
+                    new[] { "ben", "0", "Benzene.sp" },
+                    new[] { "(an", "0", "" },
+                };
+                foreach (string[] c in cases)
+                {
+                    Find(f, c[0], int.Parse(c[1]));
+                    Assert.Equal(c[2], String.Join(" ", Column(f, "Name").OrderBy(n => n)));
+                    f.Click("Clear");
+                    Assert.Equal(4, List(f).VirtualListSize);
+                }
+
+                Find(f, "", 0);
+                Assert.Equal(4, List(f).VirtualListSize);
+                Assert.False(Tool(f, "Clear").Enabled);
+            }
+        }
     }
 }
