@@ -288,5 +288,46 @@ namespace Tests
                 Assert.False(Tool(f, "Clear").Enabled);
             }
         }
+
+        [Fact]
+        public void PaneShowsTheLastSelectedEntryTogglesAndKeepsItsWidths()
+        {
+            using (ExplorerFixture f = new ExplorerFixture())
+            {
+                string id = (string)f.Window.Definition["ID"];
+                PECustomFieldsUserControl pane = f.Field<PECustomFieldsUserControl>("peCustomFieldsUserControl1");
+                DataGridView grid = pane.Controls.OfType<DataGridView>().Single();
+                Assert.Equal(new[] { "Name", "Comments" }, grid.Columns.Cast<DataGridViewColumn>().Select(c => c.HeaderText));
+                Assert.Equal("The value of the custom field", grid.Columns[1].ToolTipText);
+
+                List(f).SelectedIndices.Clear();
+                ExplorerFixture.Pump();
+                Assert.Equal("", pane.Caption);
+                Assert.Equal(0, grid.Rows.Count);
+                List(f).SelectedIndices.Add(1);
+                List(f).SelectedIndices.Add(3);
+                ExplorerFixture.Pump();
+                Assert.Equal("Water.sp", pane.Caption);
+                Assert.Equal(new[] { "Sample ID:S-0001", "Operator:Anna" },
+                    grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[0].FormattedValue + ":" + r.Cells[1].FormattedValue));
+                // Mono ends a click by reporting the whole list deselected.
+                ExplorerFixture.Raise(List(f), "OnVirtualItemsSelectionRangeChanged", new ListViewVirtualItemsSelectionRangeChangedEventArgs(0, 3, false));
+                Assert.Equal("Water.sp", pane.Caption);
+
+                f.Click("Custom Fields");
+                Assert.True(f.Field<SplitContainer>("splitContainer1").Panel2Collapsed);
+                Assert.Equal(false, f.LayoutRow(id)["Custom Fields Grid Toggle"]);
+                Assert.Equal(false, f.LayoutRow("Default")["Custom Fields Grid Toggle"]);
+                f.Click("Custom Fields");
+                Assert.False(f.Field<SplitContainer>("splitContainer1").Panel2Collapsed);
+
+                grid.Columns[1].Width = 170;
+                DataRow widthRow = f.Window.Storage.GetDataTable("PEGridIDLayout").Select(String.Format("LibraryID = '{0}' AND ColumnName = 'Information'", id))[0];
+                Assert.Equal(170, widthRow["Width"]);
+                f.Window.Close();
+                f.Open();
+                Assert.Equal(170, f.Field<PECustomFieldsUserControl>("peCustomFieldsUserControl1").Controls.OfType<DataGridView>().Single().Columns[1].Width);
+            }
+        }
     }
 }

@@ -33,6 +33,24 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
         }
 
         /// <summary>
+        /// Under Mono a click in virtual mode ends with the whole list reported deselected, the item
+        /// just selected included; a deselected range that still holds a selected item is not
+        /// passed on.
+        /// </summary>
+        protected override void OnVirtualItemsSelectionRangeChanged(ListViewVirtualItemsSelectionRangeChangedEventArgs e)
+        {
+            if (!e.IsSelected)
+            {
+                foreach (int index in SelectedIndices)
+                {
+                    if (index >= e.StartIndex && index <= e.EndIndex)
+                        return;
+                }
+            }
+            base.OnVirtualItemsSelectionRangeChanged(e);
+        }
+
+        /// <summary>
         /// The header is a child window: a press on it reaches the list as WM_PARENTNOTIFY, with the
         /// button message in the low word of WParam and the point in LParam. A press above the first
         /// item in Details view is on the header, and is raised as that button message.
