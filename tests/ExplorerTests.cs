@@ -329,5 +329,60 @@ namespace Tests
                 Assert.Equal(170, f.Field<PECustomFieldsUserControl>("peCustomFieldsUserControl1").Controls.OfType<DataGridView>().Single().Columns[1].Width);
             }
         }
+
+        /// <summary>
+        /// Clicks Admin and lets a user act in the modal dialog once it is open.
+        /// </summary>
+        private static void Admin(ExplorerFixture f, Action<Form> act)
+        {
+            Timer timer = new Timer { Interval = 50 };
+            timer.Tick += delegate
+            {
+                Form dialog = Application.OpenForms.OfType<Dralaren.GarmeNex.MSLibraryEditor.LibraryEditorDlg>().FirstOrDefault();
+                if (dialog != null && dialog.Visible)
+                {
+                    timer.Stop();
+                    act(dialog);
+                }
+            };
+            timer.Start();
+            f.Click("Admin");
+            timer.Dispose();
+        }
+
+        private static void Press(Form dialog, string text)
+        {
+            ExplorerFixture.Raise(dialog.Controls.OfType<ButtonBase>().Single(b => b.Text == text), "OnClick", EventArgs.Empty);
+        }
+
+        [Fact]
+        public void AdminSavesAChangedLibraryAndRebuildsTheViewAndCancelChangesNothing()
+        {
+            using (ExplorerFixture f = new ExplorerFixture())
+            {
+                Admin(f, dialog =>
+                {
+                    Press(dialog, "Write protected");
+                    Press(dialog, "Cancel");
+                });
+                Assert.Equal(false, f.Window.Definition["ReadOnly"]);
+                Assert.Equal(new[] { "Name:160", "Sample ID:100", "Date Modified:140" }, Headers(f));
+
+                Admin(f, dialog =>
+                {
+                    dialog.Controls.OfType<ListBox>().Single().SelectedItem = "Sample ID";
+                    dialog.Controls.OfType<ComboBox>().First().SelectedItem = ColumnVisibility.Hidden;
+                    Press(dialog, "Add column");
+                    Press(dialog, "Write protected");
+                    Press(dialog, "OK");
+                });
+                Assert.Equal(true, f.Window.Definition["ReadOnly"]);
+                Assert.Equal(new[] { "Name:160", "Date Modified:140", "Operator:100" }, Headers(f));
+                Assert.Equal(new[] { "Anna", "Carl", "Ben", "Anna" }, Column(f, "Operator"));
+                ComboBox combo = f.Field<PELabeledComboBox>("findComboBox").Controls.OfType<ComboBox>().Single();
+                Assert.Equal("All", combo.Items[0].ToString());
+                Assert.Contains("Operator", combo.Items.Cast<object>().Select(i => i.ToString()));
+            }
+        }
     }
 }

@@ -1290,6 +1290,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
             try
             {
                 findComboBox.ListItems.Clear();
+                findComboBox.AddListItem(ControlKeys.AllOptionKey, localString.LString(ResIds.IDS_SEARCHCOMBOALLOPTION));
 
                 possibleListViewColumns.Clear();
 
