@@ -384,5 +384,40 @@ namespace Tests
                 Assert.Contains("Operator", combo.Items.Cast<object>().Select(i => i.ToString()));
             }
         }
+
+        [Fact]
+        public void ApiLoadedLibraryListsFindsSortsAndShowsThePluginsSets()
+        {
+            using (ExplorerFixture f = new ExplorerFixture(true))
+            {
+                Assert.Equal(new[] { "Acetone, pure", "Benzene", "Ethanol 96%", "Water, distilled" }, Column(f, "Name"));
+                Assert.Equal(new[] { "S-0203", "S-0042", "S-0102", "S-0001" }, Column(f, "Sample ID"));
+                List(f).SelectedIndices.Clear();
+                List(f).SelectedIndices.Add(2);
+                ExplorerFixture.Pump();
+                PECustomFieldsUserControl pane = f.Field<PECustomFieldsUserControl>("peCustomFieldsUserControl1");
+                Assert.Equal("Ethanol", pane.Caption);
+                Assert.Equal(new[] { "Sample ID:S-0102", "Operator:Ben" }, pane.Controls.OfType<DataGridView>().Single().Rows
+                    .Cast<DataGridViewRow>().Select(r => r.Cells[0].FormattedValue + ":" + r.Cells[1].FormattedValue));
+
+                ClickHeader(f, "Sample ID");
+                Assert.Equal(new[] { "Water, distilled", "Benzene", "Ethanol 96%", "Acetone, pure" }, Column(f, "Name"));
+
+                Find(f, "s-0?0", 0);
+                Assert.Equal(new[] { "Acetone, pure", "Ethanol 96%", "Water, distilled" }, Column(f, "Name").OrderBy(n => n));
+                f.Click("Clear");
+                Find(f, "*ure", 1);
+                Assert.Equal(new[] { "Acetone, pure" }, Column(f, "Name"));
+                f.Click("Clear");
+                Assert.Equal(4, List(f).VirtualListSize);
+
+                f.Click("Thumbnails");
+                ImageList large = f.Field<ImageList>("largeImageList");
+                System.Drawing.Bitmap thumbnail = (System.Drawing.Bitmap)large.Images[List(f).Items[0].ImageIndex];
+                Assert.Equal(64, thumbnail.Width);
+                Assert.Contains(Enumerable.Range(0, 64).SelectMany(x => Enumerable.Range(0, 64).Select(y => thumbnail.GetPixel(x, y))),
+                    c => c.B > 200 && c.R < 100);
+            }
+        }
     }
 }
