@@ -419,5 +419,167 @@ namespace Tests
                     c => c.B > 200 && c.R < 100);
             }
         }
+
+        /// <summary>
+        /// With the real mouse (xdotool): presses on an entry and drags it to a point of the list;
+        /// returns the data dropped there.
+        /// </summary>
+        private static IDataObject Drag(ExplorerFixture f, int index)
+        {
+            PEListView list = List(f);
+            IDataObject dropped = null;
+            list.DragDrop += (s, e) => dropped = e.Data;
+            System.Drawing.Point from = list.PointToScreen(list.GetItemRect(index).Location + new System.Drawing.Size(20, 6));
+            System.Drawing.Point to = list.PointToScreen(new System.Drawing.Point(200, 200));
+            System.Diagnostics.Process xdotool = System.Diagnostics.Process.Start("xdotool", String.Format(
+                "mousemove {0} {1} sleep 0.3 mousedown 1 sleep 0.3 mousemove {2} {3} sleep 0.3 mousemove {4} {5} sleep 0.5 mouseup 1 mousemove 1279 799",
+                from.X, from.Y, from.X + 10, from.Y + 20, to.X, to.Y));
+            DateTime end = DateTime.Now.AddSeconds(20);
+            while (dropped == null && DateTime.Now < end)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(10);
+            }
+            xdotool.WaitForExit();
+            ExplorerFixture.Pump();
+            return dropped;
+        }
+
+        private static string[] Handles(IDataObject data, string format)
+        {
+            string text = System.Text.Encoding.Unicode.GetString(((System.IO.MemoryStream)data.GetData(format)).ToArray());
+            Assert.EndsWith("|\0", text);
+            return text.TrimEnd('\0').Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        [Fact]
+        public void DraggingAnEntryHandsOverItsSetAndReleasesItAfterwards()
+        {
+            using (ExplorerFixture f = new ExplorerFixture())
+            {
+                IDataObject data = Drag(f, 2);
+                string[] handle = Handles(data, "IDSet2C1I").Single().Split('\n');
+                Assert.Equal("Ethanol", handle[0]);
+                Assert.False(data.GetDataPresent("IDSet2C1I.Copyright"));
+                Assert.Throws<System.IO.FileNotFoundException>(() =>
+                    System.IO.MemoryMappedFiles.MemoryMappedFile.OpenExisting("MMF_" + handle[1] + "DATASET"));
+            }
+            using (ExplorerFixture f = new ExplorerFixture())
+            {
+                IDataObject data = Drag(f, 1);
+                Assert.Equal("Benzene", Handles(data, "IDSet2C1I.Copyright").Single().Split('\n')[0]);
+                Assert.False(data.GetDataPresent("IDSet2C1I"));
+
+                // Under Mono a press resets the selection; a mixed one carries both kinds of set.
+                List(f).SelectedIndices.Clear();
+                List(f).SelectedIndices.Add(1);
+                List(f).SelectedIndices.Add(3);
+                object[] args = { List(f), null, DragDropEffects.None };
+                f.Call("PrepareDrag", args);
+                data = (IDataObject)args[1];
+                Assert.Equal("Water", Handles(data, "IDSet2C1I").Single().Split('\n')[0]);
+                Assert.Equal("Benzene", Handles(data, "IDSet2C1I.Copyright").Single().Split('\n')[0]);
+                f.Call("CompleteDrag");
+            }
+        }
+
+        [Fact]
+        public void OnlyAWritableLibraryTakesADropAsACopyAndADroppedSetBecomesAnEntry()
+        {
+            using (ExplorerFixture f = new ExplorerFixture())
+            {
+                Func<string, DragDropEffects, DragDropEffects> dragOver = (format, allowed) =>
+                {
+                    DataObject data = new DataObject();
+                    data.SetData(format, false, new System.IO.MemoryStream());
+                    DragEventArgs e = new DragEventArgs(data, 0, 10, 10, allowed, DragDropEffects.None);
+                    f.Window.Explorer.LibraryExplorerDragOver(null, e);
+                    return e.Effect;
+                };
+                Assert.Equal(DragDropEffects.Copy, dragOver("IDSet2C1I.16", DragDropEffects.Copy | DragDropEffects.Move));
+                Assert.Equal(DragDropEffects.None, dragOver("IDSet2C1I", DragDropEffects.Move));
+                Assert.Equal(DragDropEffects.None, dragOver("Text", DragDropEffects.Copy));
+                f.Window.Definition["ReadOnly"] = true;
+                Assert.Equal(DragDropEffects.None, dragOver("IDSet2C1I.Copyright", DragDropEffects.Copy));
+
+                // The drop reads the set through Windows file mapping; from there on it goes like this.
+                PEDATASERVERLib.DSet2C1IClass set = new PEDATASERVERLib.DSet2C1IClass { Alias = "Toluene", Description = "Toluene, dry" };
+                string path = System.IO.Path.Combine(f.Folder, "Toluene.sp");
+                f.Window.Storage.SaveSPFile(path, set, false);
+                f.Call("CreateRowForDragDrop", new System.IO.FileInfo(path), set);
+                Assert.Equal(false, f.Window.Definition["ReadOnly"]);
+                Assert.Equal("S-0203 S-0042 S-0102 Toluene, dry S-0001", String.Join(" ", Column(f, "Sample ID")));
+                f.Window.Close();
+                f.Open();
+                Assert.Equal("Toluene, dry", Column(f, "Sample ID")[3]);
+            }
+        }
+
+        [Fact]
+        public void HostEventsForThisLibraryRelabelRefreshAndChangeColumnsAndOthersChangeNothing()
+        {
+            using (ExplorerFixture f = new ExplorerFixture())
+            {
+                DataRow library = f.Window.Definition;
+                DataRow other = library.Table.Rows.Add("other", "Other", f.Folder, false);
+                ExampleHost.Host host = f.Window.Host;
+                host.RaiseSynchronize("ChangeLibraryName", library.Table.Rows.Add(library["ID"], "Renamed", f.Folder, false));
+                Assert.Equal("Library: Renamed", f.Field<Control>("libraryNameLabel").Text);
+                host.RaiseSynchronize("ChangeLibraryName", other);
+                Assert.Equal("Library: Renamed", f.Field<Control>("libraryNameLabel").Text);
+
+                host.RaiseSynchronize("RefreshExplorerAddEditColumn", new LibrarySynchColumn(other, "Operator"));
+                Assert.Equal(3, List(f).Columns.Count);
+                host.RaiseSynchronize("RefreshExplorerAddEditColumn", new LibrarySynchColumn(library, "Operator"));
+                Assert.Equal(new[] { "Name:160", "Sample ID:100", "Date Modified:140", "Operator:100" }, Headers(f));
+                Assert.Equal(new[] { "Anna", "Carl", "Ben", "Anna" }, Column(f, "Operator"));
+                host.RaiseSynchronize("RefreshExplorerDeleteColumn", new LibrarySynchColumn(library, "Operator"));
+                Assert.Equal(new[] { "Name:160", "Sample ID:100", "Date Modified:140" }, Headers(f));
+
+                ColumnRow(f, (string)library["ID"], "FileSize")["Visible"] = (int)ColumnVisibility.HiddenVisible;
+                host.RaiseSynchronize("LoadRefreshExplorer", other);
+                Assert.Equal(3, List(f).Columns.Count);
+                host.RaiseSynchronize("RefreshExplorer", library);
+                Assert.Equal(new[] { "Name:160", "Sample ID:100", "Date Modified:140", "Size:80" }, Headers(f));
+                Assert.Equal("library", f.Field<Control>("libraryNameLabel").Text.Substring(0, 7));
+            }
+        }
+
+        [Fact]
+        public void HoveringACellThatIsCutOffShowsItsFullText()
+        {
+            using (ExplorerFixture f = new ExplorerFixture())
+            {
+                Cursor.Position = new System.Drawing.Point(1279, 799);
+                PEListView list = List(f);
+                list.Columns["DateModified"].Width = 40;
+                Infragistics.Win.UltraWinToolTip.UltraToolTipInfo tip = f.Field<Infragistics.Win.UltraWinToolTip.UltraToolTipManager>("ultraToolTipManager1").GetUltraToolTip(list);
+                System.Drawing.Rectangle row = list.GetItemRect(0);
+                ExplorerFixture.Raise(list, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, 280, row.Top + 4, 0));
+                Assert.Equal(list.Items[0].SubItems[2].Text, tip.ToolTipText);
+                Assert.NotEqual("", tip.ToolTipText);
+                ExplorerFixture.Raise(list, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, 200, row.Top + 4, 0));
+                Assert.Equal("", tip.ToolTipText);
+            }
+        }
+
+        [Fact]
+        public void HelpOpensTheExplorersPageInTheHelpViewer()
+        {
+            using (ExplorerFixture f = new ExplorerFixture())
+            {
+                string viewer = System.IO.Path.Combine(f.Folder, "viewer.sh");
+                string shown = System.IO.Path.Combine(f.Folder, "shown.txt");
+                System.IO.File.WriteAllText(viewer, "#!/bin/sh\necho \"$1\" > \"" + shown + "\"\n");
+                System.Diagnostics.Process.Start("chmod", "+x \"" + viewer + "\"").WaitForExit();
+                Environment.SetEnvironmentVariable("MONO_HELP_VIEWER", viewer);
+                f.Window.Explorer.DisplayHelp();
+                for (int i = 0; i < 100 && !System.IO.File.Exists(shown); i++)
+                    System.Threading.Thread.Sleep(50);
+                string page = System.IO.File.ReadAllText(shown).Trim();
+                Assert.EndsWith("Help/LibraryExplorer.html", page);
+                Assert.Contains("<h1>Library Explorer</h1>", System.IO.File.ReadAllText(page));
+            }
+        }
     }
 }

@@ -2933,7 +2933,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                         droppedDataStream.Write(bufferEncoded, 0, bufferEncoded.GetUpperBound(0) + 1);
 
                         DataFormats.Format format = DataFormats.GetFormat("IDSet2C1I.Copyright");
-                        DataObject returnedDragData = new DataObject();
+                        DataObject returnedDragData = data as DataObject ?? new DataObject();
                         returnedDragData.SetData(format.Name, false, droppedDataStream);
 
                         data = returnedDragData;
@@ -3206,7 +3206,8 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                             int w = peListView1.Columns[subItem.Name].Width;
                             if (name == "Name")
                                 w -= 16;    // make room for icon
-                            if (g.MeasureString(tipText, font, w, fmt).Width >= textSize.Width)
+                            // libgdiplus measures past the given width, where GDI+ stops at it.
+                            if (Math.Min(g.MeasureString(tipText, font, w, fmt).Width, w) >= textSize.Width)
                                 tipText = "";
 
                             g.Dispose();
