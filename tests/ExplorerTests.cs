@@ -169,6 +169,8 @@ namespace Tests
                 list.GetType().GetMethod("WndProc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                     .Invoke(list, new object[] { press });
                 Menu chooser = list.ContextMenu;
+                ClickHeader(f, "Sample ID");
+                Assert.Equal(new[] { "Acetone.sp", "Benzene.sp", "Ethanol.sp", "Water.sp" }, Column(f, "Name"));
                 Assert.Equal(new[] { "Name", "Sample ID", "Date Modified" }, chooser.MenuItems.Cast<MenuItem>().Where(m => m.Checked).Select(m => m.Text));
                 Assert.Equal(6, chooser.MenuItems.Count);
 

@@ -18,6 +18,9 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
 
         private const int WM_MBUTTONDOWN = 0x0207;
 
+        // Whether the last press on the header was a right one
+        private bool headerRightPressed;
+
         public event PEListViewHeaderEventHandler HeaderEvent;
 
         /// <summary>
@@ -52,7 +55,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
 
         /// <summary>
         /// The header is a child window: a press on it reaches the list as WM_PARENTNOTIFY, with the
-        /// button message in the low word of WParam and the point in LParam. A press above the first
+        /// button message in the low word of WParam and the point in LParam. A press above the top
         /// item in Details view is on the header, and is raised as that button message.
         /// </summary>
         protected override void WndProc(ref Message m)
@@ -62,18 +65,28 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                 int button = (int)((long)m.WParam & 0xFFFF);
                 int y = (short)(((long)m.LParam >> 16) & 0xFFFF);
                 if ((button == WM_LBUTTONDOWN || button == WM_RBUTTONDOWN || button == WM_MBUTTONDOWN) && y < HeaderHeight())
+                {
+                    headerRightPressed = button == WM_RBUTTONDOWN;
                     HeaderEvent(this, new MessageEventArgs(Message.Create(m.HWnd, button, IntPtr.Zero, m.LParam)));
+                }
             }
             base.WndProc(ref m);
         }
 
+        /// <summary>
+        /// Mono reports a right click on the header as a column click too; only a left one sorts.
+        /// </summary>
+        protected override void OnColumnClick(ColumnClickEventArgs e)
+        {
+            if (!headerRightPressed)
+                base.OnColumnClick(e);
+            headerRightPressed = false;
+        }
+
         private int HeaderHeight()
         {
-            if (Columns.Count == 0)
-                return 0;
-            if (VirtualMode ? VirtualListSize > 0 : Items.Count > 0)
-                return GetItemRect(0).Top;
-            return Font.Height + 8;
+            ListViewItem top = (VirtualMode ? VirtualListSize : Items.Count) > 0 ? TopItem : null;
+            return top != null ? GetItemRect(top.Index).Top : Font.Height + 8;
         }
     }
 }
