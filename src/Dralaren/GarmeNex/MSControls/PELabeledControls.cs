@@ -6,13 +6,31 @@ using Infragistics.Win;
 namespace Dralaren.GarmeNex.MSControls
 {
     /// <summary>
+    /// A caption left of a field that fills the rest.
+    /// </summary>
+    public class PELabeledControl : UserControl
+    {
+        protected void Arrange(string caption, string key, Control field, int height)
+        {
+            Label label = new Label();
+            Name = key;
+            label.Text = caption;
+            label.AutoSize = true;
+            label.Dock = DockStyle.Left;
+            label.Padding = new Padding(0, 4, 0, 0);
+            field.Dock = DockStyle.Fill;
+            Controls.Add(field);
+            Controls.Add(label);
+            Height = height;
+        }
+    }
+
+    /// <summary>
     /// A caption and a text box.
     /// </summary>
-    public class PELabeledTextBox : UserControl
+    public class PELabeledTextBox : PELabeledControl
     {
         public delegate void EnterPressedDelegate();
-
-        private Label label = new Label();
 
         private TextBox textBox = new TextBox();
 
@@ -25,22 +43,14 @@ namespace Dralaren.GarmeNex.MSControls
 
         public PELabeledTextBox(string caption, string text, string key)
         {
-            Name = key;
-            label.Text = caption;
-            label.AutoSize = true;
-            label.Dock = DockStyle.Left;
-            label.Padding = new Padding(0, 4, 0, 0);
             textBox.Text = text;
-            textBox.Dock = DockStyle.Fill;
             textBox.TextChanged += delegate
             {
                 if (SettingValueChanged != null)
                     SettingValueChanged(this, EventArgs.Empty);
             };
             textBox.KeyDown += TextBox_KeyDown;
-            Controls.Add(textBox);
-            Controls.Add(label);
-            Height = textBox.PreferredHeight;
+            Arrange(caption, key, textBox, textBox.PreferredHeight);
         }
 
         public string TextToDisplay
@@ -95,27 +105,17 @@ namespace Dralaren.GarmeNex.MSControls
     /// <summary>
     /// A caption and a drop-down list.
     /// </summary>
-    public class PELabeledComboBox : UserControl
+    public class PELabeledComboBox : PELabeledControl
     {
-        private Label label = new Label();
-
         private ComboBox comboBox = new ComboBox();
 
         private PEListItems listItems;
 
         public PELabeledComboBox(string caption, string key)
         {
-            Name = key;
             listItems = new PEListItems(comboBox);
-            label.Text = caption;
-            label.AutoSize = true;
-            label.Dock = DockStyle.Left;
-            label.Padding = new Padding(0, 4, 0, 0);
             comboBox.DropDownStyle = ComboBoxStyle.DropDownList;
-            comboBox.Dock = DockStyle.Fill;
-            Controls.Add(comboBox);
-            Controls.Add(label);
-            Height = comboBox.PreferredHeight;
+            Arrange(caption, key, comboBox, comboBox.PreferredHeight);
         }
 
         public PEListItems ListItems
