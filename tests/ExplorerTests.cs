@@ -562,6 +562,11 @@ namespace Tests
                 Assert.NotEqual("", tip.ToolTipText);
                 ExplorerFixture.Raise(list, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, 200, row.Top + 4, 0));
                 Assert.Equal("", tip.ToolTipText);
+                ExplorerFixture.Raise(list, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, 30, row.Top + 4, 0));
+                Assert.Equal("", tip.ToolTipText);
+                list.Columns["Name"].Width = 40;
+                ExplorerFixture.Raise(list, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, 30, row.Top + 4, 0));
+                Assert.Equal(list.Items[0].Text, tip.ToolTipText);
             }
         }
 

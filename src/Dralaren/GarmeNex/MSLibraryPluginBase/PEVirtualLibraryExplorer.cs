@@ -2301,6 +2301,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                                     lvi = new ListViewItem(dr["Name"].ToString());
                                     lvi.Tag = new ItemTag(dr, "Name");
                                     lvi.Name = columnName;
+                                    lvi.SubItems[0].Name = columnName;
                                 }
                                 else if (lvi != null)
                                 {
@@ -3527,6 +3528,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                     string fn = IDSet2C1Iex.GetDescription(dataSet);
                     lvi = new ListViewItem(fn);
                     lvi.Name = "Name";
+                    lvi.SubItems[0].Name = "Name";
                     lvi.Tag = IDSet2C1Iex.GUID(dataSet).ToString();
                 }
 
