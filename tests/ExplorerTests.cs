@@ -423,27 +423,38 @@ namespace Tests
         }
 
         /// <summary>
-        /// With the real mouse (xdotool): presses on an entry and drags it to a point of the list;
-        /// returns the data dropped there.
+        /// With the real mouse (xdotool): runs the actions, pumping messages until done() holds,
+        /// or without one until they are done; then puts the pointer aside.
         /// </summary>
-        private static IDataObject Drag(ExplorerFixture f, int index)
+        private static void Mouse(string actions, Func<bool> done)
         {
-            PEListView list = List(f);
-            IDataObject dropped = null;
-            list.DragDrop += (s, e) => dropped = e.Data;
-            System.Drawing.Point from = list.PointToScreen(list.GetItemRect(index).Location + new System.Drawing.Size(20, 6));
-            System.Drawing.Point to = list.PointToScreen(new System.Drawing.Point(200, 200));
-            System.Diagnostics.Process xdotool = System.Diagnostics.Process.Start("xdotool", String.Format(
-                "mousemove {0} {1} sleep 0.3 mousedown 1 sleep 0.3 mousemove {2} {3} sleep 0.3 mousemove {4} {5} sleep 0.5 mouseup 1 mousemove 1279 799",
-                from.X, from.Y, from.X + 10, from.Y + 20, to.X, to.Y));
+            System.Diagnostics.Process xdotool = System.Diagnostics.Process.Start("xdotool", actions + " mousemove 1279 799");
             DateTime end = DateTime.Now.AddSeconds(20);
-            while (dropped == null && DateTime.Now < end)
+            while (!(done == null ? xdotool.HasExited : done()) && DateTime.Now < end)
             {
                 Application.DoEvents();
                 System.Threading.Thread.Sleep(10);
             }
             xdotool.WaitForExit();
             ExplorerFixture.Pump();
+        }
+
+        private static System.Drawing.Point OnEntry(ExplorerFixture f, int index)
+        {
+            return List(f).PointToScreen(List(f).GetItemRect(index).Location + new System.Drawing.Size(20, 6));
+        }
+
+        /// <summary>
+        /// Presses on an entry and drags it to a point of the list; returns the data dropped there.
+        /// </summary>
+        private static IDataObject Drag(ExplorerFixture f, int index)
+        {
+            IDataObject dropped = null;
+            List(f).DragDrop += (s, e) => dropped = e.Data;
+            System.Drawing.Point from = OnEntry(f, index);
+            System.Drawing.Point to = List(f).PointToScreen(new System.Drawing.Point(200, 200));
+            Mouse(String.Format("mousemove {0} {1} sleep 0.3 mousedown 1 sleep 0.3 mousemove {2} {3} sleep 0.3 mousemove {4} {5} sleep 0.5 mouseup 1",
+                from.X, from.Y, from.X + 10, from.Y + 20, to.X, to.Y), () => dropped != null);
             return dropped;
         }
 
@@ -471,17 +482,22 @@ namespace Tests
                 IDataObject data = Drag(f, 1);
                 Assert.Equal("Benzene", Handles(data, "IDSet2C1I.Copyright").Single().Split('\n')[0]);
                 Assert.False(data.GetDataPresent("IDSet2C1I"));
-
-                // Under Mono a press resets the selection; a mixed one carries both kinds of set.
+            }
+            using (ExplorerFixture f = new ExplorerFixture())
+            {
                 List(f).SelectedIndices.Clear();
                 List(f).SelectedIndices.Add(1);
                 List(f).SelectedIndices.Add(3);
-                object[] args = { List(f), null, DragDropEffects.None };
-                f.Call("PrepareDrag", args);
-                data = (IDataObject)args[1];
+                IDataObject data = Drag(f, 3);
                 Assert.Equal("Water", Handles(data, "IDSet2C1I").Single().Split('\n')[0]);
                 Assert.Equal("Benzene", Handles(data, "IDSet2C1I.Copyright").Single().Split('\n')[0]);
-                f.Call("CompleteDrag");
+
+                // A press and release without a drag selects just the entry pressed.
+                Assert.Equal(new[] { 1, 3 }, List(f).SelectedIndices.Cast<int>());
+                System.Drawing.Point on = OnEntry(f, 1);
+                Mouse(String.Format("mousemove {0} {1} sleep 0.3 click 1 sleep 0.3", on.X, on.Y), null);
+                Assert.Equal(new[] { 1 }, List(f).SelectedIndices.Cast<int>());
+                Assert.Equal(new[] { 1 }, f.Field<System.Collections.Generic.List<int>>("selectedItemsRowIndeces"));
             }
         }
 

@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 
 using MSSupport;
@@ -20,6 +23,18 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
 
         // Whether the last press on the header was a right one
         private bool headerRightPressed;
+
+        // While a press on one of several selected items is handled: the selection before it, and
+        // the selection changes held back
+        private int[] keptSelection;
+
+        private List<ListViewItemSelectionChangedEventArgs> heldChanges = new List<ListViewItemSelectionChangedEventArgs>();
+
+        // The item pressed, selected alone on a release without a drag, and the box the pointer
+        // stays in for that (as the explorer's drag, SystemInformation.DragSize either way)
+        private int pressedIndex = -1;
+
+        private Rectangle dragBox;
 
         public event PEListViewHeaderEventHandler HeaderEvent;
 
@@ -51,6 +66,90 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                 }
             }
             base.OnVirtualItemsSelectionRangeChanged(e);
+        }
+
+        /// <summary>
+        /// A press without Ctrl or Shift on one of several selected items keeps them selected, so
+        /// that they can be dragged together, as on Windows. Mono narrows the selection to the item
+        /// after this call, by deselecting each selected item and then selecting the one pressed.
+        /// </summary>
+        protected override void OnMouseDown(MouseEventArgs e)
+        {
+            ListViewItem item = GetItemAt(e.X, e.Y);
+            pressedIndex = -1;
+            if (e.Button == MouseButtons.Left && ModifierKeys == Keys.None && item != null && item.Selected && SelectedIndices.Count > 1)
+            {
+                keptSelection = SelectedIndices.Cast<int>().ToArray();
+                pressedIndex = item.Index;
+                Size drag = SystemInformation.DragSize;
+                dragBox = new Rectangle(e.X - drag.Width, e.Y - drag.Height, 2 * drag.Width + 1, 2 * drag.Height + 1);
+            }
+            base.OnMouseDown(e);
+        }
+
+        /// <summary>
+        /// Changes during a press that keeps the selection are held back. When the item pressed is
+        /// selected again the narrowing is over: the selection is given back and nothing is passed on.
+        /// </summary>
+        protected override void OnItemSelectionChanged(ListViewItemSelectionChangedEventArgs e)
+        {
+            if (keptSelection == null)
+            {
+                base.OnItemSelectionChanged(e);
+                return;
+            }
+            heldChanges.Add(e);
+            if (e.IsSelected && e.ItemIndex == pressedIndex)
+            {
+                foreach (int index in keptSelection)
+                {
+                    if (index != pressedIndex)
+                        SelectedIndices.Add(index);
+                }
+                keptSelection = null;
+                heldChanges.Clear();
+            }
+        }
+
+        /// <summary>
+        /// Where Mono did not take the press as one on the item (it selects by a box then), the
+        /// changes held back are passed on at the next move or release.
+        /// </summary>
+        private void PassHeldChanges()
+        {
+            if (keptSelection == null)
+                return;
+            keptSelection = null;
+            pressedIndex = -1;
+            foreach (ListViewItemSelectionChangedEventArgs change in heldChanges)
+                base.OnItemSelectionChanged(change);
+            heldChanges.Clear();
+        }
+
+        protected override void OnMouseMove(MouseEventArgs e)
+        {
+            PassHeldChanges();
+            if (!dragBox.Contains(e.Location))
+                pressedIndex = -1;
+            base.OnMouseMove(e);
+        }
+
+        /// <summary>
+        /// A release without a drag after a press that kept the selection selects just the item pressed.
+        /// </summary>
+        protected override void OnMouseUp(MouseEventArgs e)
+        {
+            PassHeldChanges();
+            if (pressedIndex >= 0 && e.Button == MouseButtons.Left)
+            {
+                foreach (int index in SelectedIndices.Cast<int>().ToArray())
+                {
+                    if (index != pressedIndex)
+                        SelectedIndices.Remove(index);
+                }
+            }
+            pressedIndex = -1;
+            base.OnMouseUp(e);
         }
 
         /// <summary>
