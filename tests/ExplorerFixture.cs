@@ -44,10 +44,10 @@ namespace Tests
                 Application.DoEvents();
         }
 
-        public T Field<T>(string name)
+        public T Field<T>(string name, Dralaren.GarmeNex.MSLibraryPluginBase.PEVirtualLibraryExplorer explorer = null)
         {
             return (T)typeof(Dralaren.GarmeNex.MSLibraryPluginBase.PEVirtualLibraryExplorer)
-                .GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Window.Explorer);
+                .GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(explorer ?? Window.Explorer);
         }
 
         public object Call(string name, params object[] args)

@@ -419,6 +419,37 @@ namespace Tests
                 Assert.Equal(64, thumbnail.Width);
                 Assert.Contains(Enumerable.Range(0, 64).SelectMany(x => Enumerable.Range(0, 64).Select(y => thumbnail.GetPixel(x, y))),
                     c => c.B > 200 && c.R < 100);
+
+                // A plug-in with the API that is not API-loaded: the pane shows the library's own rows.
+                string id = (string)f.Window.Definition["ID"];
+                DataSet data = ExampleHost.LibraryPlugin.ReadFolder(f.Folder);
+                var columnNames = f.Field<System.Collections.Generic.Dictionary<string, string>>("columnNames");
+                f.Window.Host.Plugins[id] = new NotApiLoadedPlugin(data, f.Window.Definition, f.Window.Storage, columnNames);
+                using (Form form = new Form())
+                {
+                    PEVirtualLibraryExplorer explorer = new PEVirtualLibraryExplorer(f.Window.Host, id, "Default", data, columnNames, f.Window.Definition);
+                    form.Controls.Add(explorer);
+                    form.Show();
+                    ExplorerFixture.Pump();
+                    f.Field<PEListView>("peListView1", explorer).SelectedIndices.Clear();
+                    f.Field<PEListView>("peListView1", explorer).SelectedIndices.Add(2);
+                    ExplorerFixture.Pump();
+                    Assert.Equal("Ethanol.sp", f.Field<PECustomFieldsUserControl>("peCustomFieldsUserControl1", explorer).Caption);
+                    Assert.Equal(4, data.Tables["LibraryDetails"].Rows.Count);
+                }
+            }
+        }
+
+        private class NotApiLoadedPlugin : ExampleHost.ApiLibraryPlugin, Dralaren.GarmeNex.MSInterfaces.IMSAPILoad
+        {
+            public NotApiLoadedPlugin(DataSet data, DataRow definition, ExampleHost.DataStorage storage, System.Collections.Generic.Dictionary<string, string> columnNames)
+                : base(data, definition, storage, columnNames)
+            {
+            }
+
+            public new bool APILoad
+            {
+                get { return false; }
             }
         }
 

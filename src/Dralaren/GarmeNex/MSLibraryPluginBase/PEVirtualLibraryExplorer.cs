@@ -2756,7 +2756,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
             {
                 IMSLibrary library = host.FindPlugin(this.ID) as IMSLibrary;
                 IMSAPILoad apiload = library as IMSAPILoad;
-                if (library != null && apiload == null)
+                if (library != null && (apiload == null || !apiload.APILoad))
                 {
                     DataRow row = GetItemRow(index);
                     string id = row["ID"].ToString();
@@ -2766,7 +2766,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                     peCustomFieldsUserControl1.Caption = name;
                     peCustomFieldsUserControl1.FilterID = id;
                 }
-                if (apiload != null)
+                if (apiload != null && apiload.APILoad)
                     APIPopulateCustomFieldControl(index);
             }
             catch (Exception)
