@@ -57,6 +57,9 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
 		{
 			if( disposing && ( components != null ) )
 				components.Dispose();
+			IMSSynch synch = host as IMSSynch;
+			if( disposing && ( synch != null ) )
+				synch.Synchronize -= new SynchDelegate(SynchEventHandler);
 			base.Dispose( disposing );
 		}
 
@@ -1778,7 +1781,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                                 this.findViewStyle = viewStyle;
                                 this.SetListViewStyle(this.findViewStyle);
                                 
-                                this.SaveLibraryView();
+                                this.SaveFindView();
                             }
                         }
                     }
@@ -2207,7 +2210,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
         }
 
         /// <summary>
-        /// The label is updated only if the renamed library is loaded as a plugin.
+        /// The label is updated only if the renamed library is this one and is loaded as a plugin.
         /// </summary>
         private void ChangeLibraryName(DataRow libraryRow)
         {
@@ -2215,7 +2218,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
             {
                 String id = libraryRow["ID"].ToString();
                 IMSLibrary lib = host.FindPlugin(id) as IMSLibrary;
-                if (lib != null)
+                if (lib != null && id == ID)
                 {
                     String name = (string)libraryRow["Name"];
                     this.libraryNameLabel.Text = String.Format(localString.LString(ResIds.IDS_LIBRARY_LABEL), name);
@@ -3304,7 +3307,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                     // The file is already located in the library folder;
                     //  add a row only if the library doesn't list it yet.
                     DataTable libTable = dsLibrary.Tables["LibraryDetails"];
-                    string filter = String.Format("{0} = '{1}'", "Name", fileInfo.Name);
+                    string filter = String.Format("{0} = '{1}'", "Name", fileInfo.Name.Replace("'", "''"));
                     DataRow[] rows = libTable.Select(filter);
                     if (rows.Length == 0)
                     {
