@@ -46,6 +46,11 @@ namespace Tests
                 SplitContainer split = f.Field<SplitContainer>("splitContainer1");
                 Assert.Equal(560, split.SplitterDistance);
                 Assert.False(split.Panel2Collapsed);
+
+                System.IO.File.Copy(System.IO.Path.Combine(f.Folder, "Water.sp"), System.IO.Path.Combine(f.Folder, "O'Brien.sp"));
+                f.Window.Close();
+                f.Open();
+                Assert.Equal(new[] { "O'Brien.sp", "S-0001" }, new[] { Column(f, "Name")[3], Column(f, "Sample ID")[3] });
             }
         }
 

@@ -2317,7 +2317,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                             else
                             {
                                 // Filter the custom columns
-                                string filterString = string.Format("{0} = '{1}' AND {2} = '{3}'", "ID", dr["ID"], "Property", columnName);
+                                string filterString = string.Format("{0} = '{1}' AND {2} = '{3}'", "ID", dr["ID"].ToString().Replace("'", "''"), "Property", columnName);
                                 DataRow[] customRows = dtCustom.Select(filterString);
                                 ListViewItem.ListViewSubItem customItem = null;
                                 if (customRows.Length > 0)
