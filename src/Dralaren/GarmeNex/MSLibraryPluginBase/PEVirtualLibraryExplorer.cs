@@ -689,68 +689,68 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
 
                 // Add controls to the Toolbar
                 // The first will hold the find text textbox
-                Infragistics.Win.UltraWinToolbars.UltraToolbar lVPEMolUltraToolbar0 = explorerToolbarsManager.Toolbars[0];
-                Infragistics.Win.UltraWinToolbars.ControlContainerTool findTextControlContainer = lVPEMolUltraToolbar0.Tools[ControlKeys.FindTextContainerKey] as Infragistics.Win.UltraWinToolbars.ControlContainerTool;
+                Infragistics.Win.UltraWinToolbars.UltraToolbar lVPEMolUltraToolbar = explorerToolbarsManager.Toolbars[0];
+                Infragistics.Win.UltraWinToolbars.ControlContainerTool findTextControlContainer = lVPEMolUltraToolbar.Tools[ControlKeys.FindTextContainerKey] as Infragistics.Win.UltraWinToolbars.ControlContainerTool;
                 findTextBox = new PELabeledTextBox(strSearchText, "", "FindText");
                 findTextControlContainer.Control = findTextBox;
                 findTextBox.Width = LayoutDefault.FindComboWidth;
                 findTextBox.SettingValueChanged += new System.EventHandler(this.FindTextBox_SettingValueChanged);
                 findTextBox.EnterPressed += new PELabeledTextBox.EnterPressedDelegate(FindTextBox_EnterPressed);
 
-                Infragistics.Win.UltraWinToolbars.ControlContainerTool findComboControlContainer = lVPEMolUltraToolbar0.Tools[ControlKeys.FindComboContainerKey] as Infragistics.Win.UltraWinToolbars.ControlContainerTool;
+                Infragistics.Win.UltraWinToolbars.ControlContainerTool findComboControlContainer = lVPEMolUltraToolbar.Tools[ControlKeys.FindComboContainerKey] as Infragistics.Win.UltraWinToolbars.ControlContainerTool;
                 findComboBox = new PELabeledComboBox(strSearchCombo, ControlKeys.FindComboKey);
                 findComboControlContainer.Control = findComboBox;
                 findComboBox.AddListItem(ControlKeys.AllOptionKey, strSearchComboAll);
 
-                Infragistics.Win.UltraWinToolbars.ButtonTool lVPEMolUltraButtonTool = lVPEMolUltraToolbar0.Tools[ControlKeys.ClearButtonKey] as Infragistics.Win.UltraWinToolbars.ButtonTool;
-                lVPEMolUltraButtonTool.SharedProps.AppearancesSmall.Appearance.Image = imgClear;
-                lVPEMolUltraButtonTool.SharedProps.Caption = strClearButton;
-                lVPEMolUltraButtonTool.SharedProps.Enabled = false;
+                Infragistics.Win.UltraWinToolbars.ButtonTool lVPEMolUltraButtonToolClear = lVPEMolUltraToolbar.Tools[ControlKeys.ClearButtonKey] as Infragistics.Win.UltraWinToolbars.ButtonTool;
+                lVPEMolUltraButtonToolClear.SharedProps.AppearancesSmall.Appearance.Image = imgClear;
+                lVPEMolUltraButtonToolClear.SharedProps.Caption = strClearButton;
+                lVPEMolUltraButtonToolClear.SharedProps.Enabled = false;
 
-                Infragistics.Win.UltraWinToolbars.ButtonTool lVPEMolUltraButtonTool1 = lVPEMolUltraToolbar0.Tools[ControlKeys.FindButtonKey] as Infragistics.Win.UltraWinToolbars.ButtonTool;
-                lVPEMolUltraButtonTool1.SharedProps.AppearancesSmall.Appearance.Image = imgFind;
-                lVPEMolUltraButtonTool1.SharedProps.Caption = strSearchButton;
-                lVPEMolUltraButtonTool1.SharedProps.Enabled = false;
+                Infragistics.Win.UltraWinToolbars.ButtonTool lVPEMolUltraButtonToolFind = lVPEMolUltraToolbar.Tools[ControlKeys.FindButtonKey] as Infragistics.Win.UltraWinToolbars.ButtonTool;
+                lVPEMolUltraButtonToolFind.SharedProps.AppearancesSmall.Appearance.Image = imgFind;
+                lVPEMolUltraButtonToolFind.SharedProps.Caption = strSearchButton;
+                lVPEMolUltraButtonToolFind.SharedProps.Enabled = false;
 
-                Infragistics.Win.UltraWinToolbars.PopupMenuTool lVPEMolPopupMenuTool0 = lVPEMolUltraToolbar0.Tools[ControlKeys.ViewStyleButtonKey] as Infragistics.Win.UltraWinToolbars.PopupMenuTool;
-                lVPEMolPopupMenuTool0.SharedProps.DisplayStyle = Infragistics.Win.UltraWinToolbars.ToolDisplayStyle.ImageAndText;
-                lVPEMolPopupMenuTool0.SharedProps.AppearancesSmall.Appearance.Image = imgViewStyle;
-                lVPEMolPopupMenuTool0.SharedProps.Caption = strViewStyleButton;
+                Infragistics.Win.UltraWinToolbars.PopupMenuTool lVPEMolPopupMenuToolView = lVPEMolUltraToolbar.Tools[ControlKeys.ViewStyleButtonKey] as Infragistics.Win.UltraWinToolbars.PopupMenuTool;
+                lVPEMolPopupMenuToolView.SharedProps.DisplayStyle = Infragistics.Win.UltraWinToolbars.ToolDisplayStyle.ImageAndText;
+                lVPEMolPopupMenuToolView.SharedProps.AppearancesSmall.Appearance.Image = imgViewStyle;
+                lVPEMolPopupMenuToolView.SharedProps.Caption = strViewStyleButton;
 
-                Infragistics.Win.UltraWinToolbars.ButtonTool lVPEMolUltraButtonTool2 = lVPEMolUltraToolbar0.Tools[ControlKeys.AdminButtonKey] as Infragistics.Win.UltraWinToolbars.ButtonTool;
-                lVPEMolUltraButtonTool2.SharedProps.AppearancesSmall.Appearance.Image = imgAdmin;
-                lVPEMolUltraButtonTool2.SharedProps.Caption = strAdminButton;
+                Infragistics.Win.UltraWinToolbars.ButtonTool lVPEMolUltraButtonToolAdmin = lVPEMolUltraToolbar.Tools[ControlKeys.AdminButtonKey] as Infragistics.Win.UltraWinToolbars.ButtonTool;
+                lVPEMolUltraButtonToolAdmin.SharedProps.AppearancesSmall.Appearance.Image = imgAdmin;
+                lVPEMolUltraButtonToolAdmin.SharedProps.Caption = strAdminButton;
 
-                Infragistics.Win.UltraWinToolbars.StateButtonTool lVPEMolStateButtonTool0 = lVPEMolUltraToolbar0.Tools[ControlKeys.CustomFieldsButtonKey] as Infragistics.Win.UltraWinToolbars.StateButtonTool;
-                lVPEMolStateButtonTool0.SharedProps.AppearancesSmall.Appearance.Image = imgCustomFields;
-                lVPEMolStateButtonTool0.SharedProps.Caption = strCustomFieldsButton;
-                lVPEMolStateButtonTool0.Checked = true;
+                Infragistics.Win.UltraWinToolbars.StateButtonTool lVPEMolStateButtonToolCustomFields = lVPEMolUltraToolbar.Tools[ControlKeys.CustomFieldsButtonKey] as Infragistics.Win.UltraWinToolbars.StateButtonTool;
+                lVPEMolStateButtonToolCustomFields.SharedProps.AppearancesSmall.Appearance.Image = imgCustomFields;
+                lVPEMolStateButtonToolCustomFields.SharedProps.Caption = strCustomFieldsButton;
+                lVPEMolStateButtonToolCustomFields.Checked = true;
 
                 // Set tooltips
                 SetToolTip(findTextControlContainer, localString.LString(ResIds.IDS_FINDTEXT_TOOLTIP));
                 SetToolTip(findComboControlContainer, localString.LString(ResIds.IDS_FINDCOMBO_TOOLTIP));
-                SetToolTip(lVPEMolUltraButtonTool, localString.LString(ResIds.IDS_CLEAR_BUTTON_TOOLTIP));
-                SetToolTip(lVPEMolUltraButtonTool1, localString.LString(ResIds.IDS_FIND_BUTTON_TOOLTIP));
-                SetToolTip(lVPEMolPopupMenuTool0, localString.LString(ResIds.IDS_VIEW_POPUP_TOOLTIP));
-                SetToolTip(lVPEMolUltraButtonTool2, localString.LString(ResIds.IDS_ADMIN_BUTTON_TOOLTIP));
-                SetToolTip(lVPEMolStateButtonTool0, localString.LString(ResIds.IDS_CUSTOMFIELDS_BUTTON_TOOLTIP));
+                SetToolTip(lVPEMolUltraButtonToolClear, localString.LString(ResIds.IDS_CLEAR_BUTTON_TOOLTIP));
+                SetToolTip(lVPEMolUltraButtonToolFind, localString.LString(ResIds.IDS_FIND_BUTTON_TOOLTIP));
+                SetToolTip(lVPEMolPopupMenuToolView, localString.LString(ResIds.IDS_VIEW_POPUP_TOOLTIP));
+                SetToolTip(lVPEMolUltraButtonToolAdmin, localString.LString(ResIds.IDS_ADMIN_BUTTON_TOOLTIP));
+                SetToolTip(lVPEMolStateButtonToolCustomFields, localString.LString(ResIds.IDS_CUSTOMFIELDS_BUTTON_TOOLTIP));
 
                 // Hard-wired to only have one toolbar - used in spectrum and structure searching
                 //  but NOT in library management
                 if (explorerToolbarsManager.Toolbars.Count > 0)
                 {
-                    Infragistics.Win.UltraWinToolbars.StateButtonTool lVPEMolStateButtonTool1 = explorerToolbarsManager.Tools[ControlKeys.DetailsToolItemKey] as Infragistics.Win.UltraWinToolbars.StateButtonTool;
-                    Infragistics.Win.UltraWinToolbars.StateButtonTool lVPEMolStateButtonTool2 = explorerToolbarsManager.Tools[ControlKeys.IconsToolItemKey] as Infragistics.Win.UltraWinToolbars.StateButtonTool;
-                    Infragistics.Win.UltraWinToolbars.StateButtonTool lVPEMolStateButtonTool3 = explorerToolbarsManager.Tools[ControlKeys.ListToolItemKey] as Infragistics.Win.UltraWinToolbars.StateButtonTool;
-                    Infragistics.Win.UltraWinToolbars.StateButtonTool lVPEMolStateButtonTool4 = explorerToolbarsManager.Tools[ControlKeys.ThumbnailsToolItemKey] as Infragistics.Win.UltraWinToolbars.StateButtonTool;
-                    if (lVPEMolStateButtonTool1 != null)
-                        lVPEMolStateButtonTool1.SharedProps.Caption = localString.LString(ResIds.IDS_VIEWSTYLEDETAILSOPTION);
-                    if (lVPEMolStateButtonTool2 != null)
-                        lVPEMolStateButtonTool2.SharedProps.Caption = localString.LString(ResIds.IDS_VIEWSTYLEICONOPTION);
-                    if (lVPEMolStateButtonTool3 != null)
-                        lVPEMolStateButtonTool3.SharedProps.Caption = localString.LString(ResIds.IDS_VIEWSTYLELISTOPTION);
-                    if (lVPEMolStateButtonTool4 != null)
-                        lVPEMolStateButtonTool4.SharedProps.Caption = localString.LString(ResIds.IDS_VIEWSTYLETHUMBNAILSOPTION);
+                    Infragistics.Win.UltraWinToolbars.StateButtonTool lVPEMolStateButtonToolDetails = explorerToolbarsManager.Tools[ControlKeys.DetailsToolItemKey] as Infragistics.Win.UltraWinToolbars.StateButtonTool;
+                    Infragistics.Win.UltraWinToolbars.StateButtonTool lVPEMolStateButtonToolIcons = explorerToolbarsManager.Tools[ControlKeys.IconsToolItemKey] as Infragistics.Win.UltraWinToolbars.StateButtonTool;
+                    Infragistics.Win.UltraWinToolbars.StateButtonTool lVPEMolStateButtonToolList = explorerToolbarsManager.Tools[ControlKeys.ListToolItemKey] as Infragistics.Win.UltraWinToolbars.StateButtonTool;
+                    Infragistics.Win.UltraWinToolbars.StateButtonTool lVPEMolStateButtonToolThumbnails = explorerToolbarsManager.Tools[ControlKeys.ThumbnailsToolItemKey] as Infragistics.Win.UltraWinToolbars.StateButtonTool;
+                    if (lVPEMolStateButtonToolDetails != null)
+                        lVPEMolStateButtonToolDetails.SharedProps.Caption = localString.LString(ResIds.IDS_VIEWSTYLEDETAILSOPTION);
+                    if (lVPEMolStateButtonToolIcons != null)
+                        lVPEMolStateButtonToolIcons.SharedProps.Caption = localString.LString(ResIds.IDS_VIEWSTYLEICONOPTION);
+                    if (lVPEMolStateButtonToolList != null)
+                        lVPEMolStateButtonToolList.SharedProps.Caption = localString.LString(ResIds.IDS_VIEWSTYLELISTOPTION);
+                    if (lVPEMolStateButtonToolThumbnails != null)
+                        lVPEMolStateButtonToolThumbnails.SharedProps.Caption = localString.LString(ResIds.IDS_VIEWSTYLETHUMBNAILSOPTION);
                 }
             }
             catch (Exception)
@@ -1457,29 +1457,29 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                 Infragistics.Win.UltraWinToolbars.PopupMenuTool oTool = sender as Infragistics.Win.UltraWinToolbars.PopupMenuTool;
                 if (oTool != null)
                 {
-                    Infragistics.Win.UltraWinToolbars.StateButtonTool lVPEMolStateButtonTool1 = explorerToolbarsManager.Tools[ControlKeys.DetailsToolItemKey] as Infragistics.Win.UltraWinToolbars.StateButtonTool;
-                    Infragistics.Win.UltraWinToolbars.StateButtonTool lVPEMolStateButtonTool2 = explorerToolbarsManager.Tools[ControlKeys.IconsToolItemKey] as Infragistics.Win.UltraWinToolbars.StateButtonTool;
-                    Infragistics.Win.UltraWinToolbars.StateButtonTool lVPEMolStateButtonTool3 = explorerToolbarsManager.Tools[ControlKeys.ListToolItemKey] as Infragistics.Win.UltraWinToolbars.StateButtonTool;
-                    Infragistics.Win.UltraWinToolbars.StateButtonTool lVPEMolStateButtonTool4 = explorerToolbarsManager.Tools[ControlKeys.ThumbnailsToolItemKey] as Infragistics.Win.UltraWinToolbars.StateButtonTool;
+                    Infragistics.Win.UltraWinToolbars.StateButtonTool lVPEMolStateButtonToolDetails = explorerToolbarsManager.Tools[ControlKeys.DetailsToolItemKey] as Infragistics.Win.UltraWinToolbars.StateButtonTool;
+                    Infragistics.Win.UltraWinToolbars.StateButtonTool lVPEMolStateButtonToolIcons = explorerToolbarsManager.Tools[ControlKeys.IconsToolItemKey] as Infragistics.Win.UltraWinToolbars.StateButtonTool;
+                    Infragistics.Win.UltraWinToolbars.StateButtonTool lVPEMolStateButtonToolList = explorerToolbarsManager.Tools[ControlKeys.ListToolItemKey] as Infragistics.Win.UltraWinToolbars.StateButtonTool;
+                    Infragistics.Win.UltraWinToolbars.StateButtonTool lVPEMolStateButtonToolThumbnails = explorerToolbarsManager.Tools[ControlKeys.ThumbnailsToolItemKey] as Infragistics.Win.UltraWinToolbars.StateButtonTool;
                     PEViewStyle style = libraryViewStyle;
                     if (finding)
                         style = findViewStyle;
                     switch (style)
                     {
                         case PEViewStyle.Details:
-                            lVPEMolStateButtonTool1.Checked = true;
+                            lVPEMolStateButtonToolDetails.Checked = true;
                             break;
                         case PEViewStyle.Icons:
-                            lVPEMolStateButtonTool2.Checked = true;			
+                            lVPEMolStateButtonToolIcons.Checked = true;			
                             break;
                         case PEViewStyle.List:
-                            lVPEMolStateButtonTool3.Checked = true;			
+                            lVPEMolStateButtonToolList.Checked = true;			
                             break;
                         case PEViewStyle.Thumbnails:
-                            lVPEMolStateButtonTool4.Checked = true;			
+                            lVPEMolStateButtonToolThumbnails.Checked = true;			
                             break;
                         default:
-                            lVPEMolStateButtonTool1.Checked = true;			
+                            lVPEMolStateButtonToolDetails.Checked = true;			
                             break;
                     }                    
                 }
