@@ -1,6 +1,6 @@
 /// <summary>
 /// Values are resource indices; renumbering or reordering breaks the lookup of every existing
-/// caption, so new entries go at the end.
+/// caption, so new entries go at the end. Numbering is contiguous from 0 to 39 with no gaps.
 /// </summary>
 internal enum ResIds
 {
@@ -31,9 +31,6 @@ internal enum ResIds
     IDS_VIEWSTYLEICONOPTION		= 20,
     IDS_VIEWSTYLETILESOPTION	= 21,
 
-    /// <summary>
-    /// Numbering is contiguous from 0 to 39 with no gaps.
-    /// </summary>
     IDS_BACKTEXTCAPTION			= 22,	// back button caption
 
     IDS_SEARCHFINISHED			= 23,

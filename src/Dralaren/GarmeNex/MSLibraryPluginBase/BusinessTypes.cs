@@ -28,7 +28,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
     {
         /// <summary>
         /// Spectrum type codes form a separate numbering from the Y-axis codes; the same unit can
-        /// have different numbers in each, for example K/M is 4 here versus 20 below.
+        /// have different numbers in each, for example K/M is 20 here versus 4 among the Y-axis codes.
         /// </summary>
         public const ushort NicsTypeR   	    = 11;
         public const ushort NicsTypeLog1R 	    = 12;
