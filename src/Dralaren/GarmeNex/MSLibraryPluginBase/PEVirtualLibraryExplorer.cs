@@ -2576,10 +2576,10 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                         else if (peX.Object.GetType() == typeof(PEIcon))
                         {
                             System.Drawing.Icon icon = ((PEIcon)(peX.Object)).Icon;
-                            Rectangle srcRect = e.Bounds;
+                            Rectangle iconRect = e.Bounds;
                             // The icon is drawn in a square whose side is the row height.
-                            srcRect.Width = srcRect.Height;
-                            e.Graphics.DrawIcon(icon, srcRect);
+                            iconRect.Width = iconRect.Height;
+                            e.Graphics.DrawIcon(icon, iconRect);
                         }
                         else
                         {
@@ -2589,7 +2589,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                             else
                                 information = peX.Object.ToString();
                             System.Drawing.Font font = peListView1.Font;
-                            System.Drawing.Brush bkBrush = System.Drawing.SystemBrushes.WindowText;
+                            System.Drawing.Brush textBrush = System.Drawing.SystemBrushes.WindowText;
                             RectangleF rc = e.Bounds;
                             ColumnHeader header = peListView1.Columns[e.ColumnIndex];
                             int w = header.Width;
@@ -2598,7 +2598,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                             fmt.Trimming = StringTrimming.EllipsisCharacter;
                             e.Graphics.MeasureString(information, font, w, fmt);
 
-                            e.Graphics.DrawString(information, font, bkBrush, rc, fmt);
+                            e.Graphics.DrawString(information, font, textBrush, rc, fmt);
                         }
                     }
                 }
@@ -3172,20 +3172,20 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                         {
                             if (data is PEXmlSerializableObject)
                             {
-                                PEXmlSerializableObject simething = (PEXmlSerializableObject)data;
-                                if (simething != null)
+                                PEXmlSerializableObject serializable = (PEXmlSerializableObject)data;
+                                if (serializable != null)
                                 {
-                                    if (simething.Object.GetType() == typeof(PEThumbnail))
+                                    if (serializable.Object.GetType() == typeof(PEThumbnail))
                                     {
                                         tipText = "";
                                     }
-                                    else if (simething.Object.GetType() == typeof(PEIcon))
+                                    else if (serializable.Object.GetType() == typeof(PEIcon))
                                     {
                                         tipText = "";
                                     }
                                     else 
                                     {
-                                        tipText = simething.Object.ToString();
+                                        tipText = serializable.Object.ToString();
                                     }
                                 }
                             }
