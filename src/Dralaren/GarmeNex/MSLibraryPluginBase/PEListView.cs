@@ -17,7 +17,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
 
         private const int WM_LBUTTONDOWN = 0x0201;
 
-        private const int WM_RBUTTONDOWN = 0x0204;
+        internal const int WM_RBUTTONDOWN = 0x0204;
 
         private const int WM_MBUTTONDOWN = 0x0207;
 

@@ -1519,7 +1519,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                         break;
                     // "Tiles" has no case in SetListViewStyle, so it displays as Details but is
                     // stored as Tiles.
-                    case "Tiles":
+                    case ControlKeys.TilesToolItemKey:
                         listViewStyle = PEViewStyle.Tiles;
                         isViewStyle = true;
                         break;
@@ -1572,9 +1572,9 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
 
         public void peListView1_HeaderEvent(object sender, MessageEventArgs e)
         {
-            // Message 516 (0x0204, WM_RBUTTONDOWN) from the header switches to the column chooser
+            // A right press (WM_RBUTTONDOWN) on the header switches to the column chooser
             // menu. A right mouse-down on the body switches back to the view menu.
-            if (e.Msg.Msg == 516)
+            if (e.Msg.Msg == PEListView.WM_RBUTTONDOWN)
                 peListView1.ContextMenu = listViewHeaderContextMenu;
         }
 
