@@ -782,7 +782,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                     DataRow[] rowsLibraryLayout = dtLibraryLayout.Select(filter);
                     // This assumes exactly one layout row per LibraryID, and only the first is
                     // used.
-                    DataRow dr = (DataRow)rowsLibraryLayout[0];
+                    DataRow dr = rowsLibraryLayout[0];
                     libraryViewStyle = (PEViewStyle)dr["Library View Style"];
                     splitContainer1.SplitterDistance = (int)dr["Splitter Distance"];
                     Infragistics.Win.UltraWinToolbars.UltraToolbar lvUltraToolbar = explorerToolbarsManager.Toolbars[0];
@@ -827,8 +827,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                     findComboBox.Width = LayoutDefault.FindComboWidth;
 
                     // Get library name
-                    String name2 = libraryDefinition["Name"].ToString();
-                    libraryNameLabel.Text = name2;
+                    libraryNameLabel.Text = libraryDefinition["Name"].ToString();
 
                     // Get library row count
                     int count = libraryPlugin.ReferenceCount;
@@ -1345,7 +1344,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                 {
                     string filter = String.Format("{0} = '{1}'", "LibraryID", ID);
                     DataRow[] rowsLibraryLayout = dtLibraryLayout.Select(filter);
-                    DataRow dr = (DataRow)rowsLibraryLayout[0];
+                    DataRow dr = rowsLibraryLayout[0];
                     DataRow[] childRows = dr.GetChildRows("ColumnRelation");
                     foreach (DataRow crow in childRows)
                     {
@@ -1379,8 +1378,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                     findComboBox.Width = LayoutDefault.FindComboWidth;
 
                     // Get library name
-                    String name2 = libraryDefinition["Name"].ToString();
-                    libraryNameLabel.Text = name2;
+                    libraryNameLabel.Text = libraryDefinition["Name"].ToString();
 
                     // Get library row count
                     int count = libraryPlugin.ReferenceCount;
@@ -1914,7 +1912,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                 {
                     string filter = String.Format("{0} = '{1}'", "LibraryID", ID);
                     DataRow[] rowsLibraryLayout = dtLibraryLayout.Select(filter);
-                    DataRow dr = (DataRow)rowsLibraryLayout[0];
+                    DataRow dr = rowsLibraryLayout[0];
                     splitContainer1.SplitterDistance = (int)dr["Splitter Distance"];
 
                     // Make the first row of the result set current
@@ -2089,8 +2087,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                         }
                     }
 
-                    String name = libraryDefinition["Name"].ToString();
-                    libraryNameLabel.Text = name;
+                    libraryNameLabel.Text = libraryDefinition["Name"].ToString();
 
                     // Get library row count
                     int count = 0;
@@ -2520,7 +2517,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                 ItemTag itemTag = e.SubItem.Tag as ItemTag;
                 if (itemTag != null)
                 {
-                    Object objectData = ((ItemTag)e.SubItem.Tag).Data;
+                    Object objectData = itemTag.Data;
 
                     if (objectData != null &&
                         objectData is PEXmlSerializableObject)
@@ -2646,12 +2643,12 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                 {
                     string filter = String.Format("{0} = '{1}'", "LibraryID", this.defaultLayoutID);
                     DataRow[] rowsLibraryLayout = dtLibraryLayout.Select(filter);
-                    DataRow dr = (DataRow)rowsLibraryLayout[0];
+                    DataRow dr = rowsLibraryLayout[0];
                     dr["Library View Style"] = this.libraryViewStyle;
 
                     filter = String.Format("{0} = '{1}'", "LibraryID", ID);
                     rowsLibraryLayout = dtLibraryLayout.Select(filter);
-                    dr = (DataRow)rowsLibraryLayout[0];
+                    dr = rowsLibraryLayout[0];
                     dr["Library View Style"] = this.libraryViewStyle;
                 }
             }
@@ -2674,12 +2671,12 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                 {
                     string filter = String.Format("{0} = '{1}'", "LibraryID", this.defaultLayoutID);
                     DataRow[] rowsLibraryLayout = dtLibraryLayout.Select(filter);
-                    DataRow dr = (DataRow)rowsLibraryLayout[0];
+                    DataRow dr = rowsLibraryLayout[0];
                     dr["Find View Style"] = this.findViewStyle;
 
                     filter = String.Format("{0} = '{1}'", "LibraryID", ID);
                     rowsLibraryLayout = dtLibraryLayout.Select(filter);
-                    dr = (DataRow)rowsLibraryLayout[0];
+                    dr = rowsLibraryLayout[0];
                     dr["Find View Style"] = this.findViewStyle;
                 }
             }
@@ -2785,10 +2782,8 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
             try
             {
                 // Clear the custom fields display
-                string filterID = "";
-                string caption = "";
-                peCustomFieldsUserControl1.Caption = caption;
-                peCustomFieldsUserControl1.FilterID = filterID;
+                peCustomFieldsUserControl1.Caption = "";
+                peCustomFieldsUserControl1.FilterID = "";
             }
             catch (Exception)
             {
@@ -2811,12 +2806,12 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                     // Set both the library and find to same value
                     string filter = String.Format("{0} = '{1}'", "LibraryID", this.defaultLayoutID);
                     DataRow[] rowsLibraryLayout = dtLibraryLayout.Select(filter);
-                    DataRow dr = (DataRow)rowsLibraryLayout[0];
+                    DataRow dr = rowsLibraryLayout[0];
                     dr["Custom Fields Grid Toggle"] = lVPEMolUltraStateButtonTool.Checked;
 
                     filter = String.Format("{0} = '{1}'", "LibraryID", ID);
                     rowsLibraryLayout = dtLibraryLayout.Select(filter);
-                    dr = (DataRow)rowsLibraryLayout[0];
+                    dr = rowsLibraryLayout[0];
                     dr["Custom Fields Grid Toggle"] = lVPEMolUltraStateButtonTool.Checked;
 
                     splitContainer1.Panel2Collapsed = !lVPEMolUltraStateButtonTool.Checked;
@@ -2979,7 +2974,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                 {
                 }
             }
-            if (id16.ToString().Length > 0)
+            if (id16.Length > 0)
                 id16.Append('\0');
             return id16.ToString();
         }
@@ -3012,7 +3007,7 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                 {
                 }
             }
-            if (id16.ToString().Length > 0)
+            if (id16.Length > 0)
                 id16.Append('\0');
             return id16.ToString();
         }
@@ -3571,10 +3566,10 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
                             string columnName = columns[i].Name;
                             if (columnName != "Name")
                             {
-                                CustomField customField = customFields.Find((object)columnName);
+                                CustomField customField = customFields.Find(columnName);
                                 if (customField != null)
                                 {
-                                    ListViewItem.ListViewSubItem details = new ListViewItem.ListViewSubItem(lvi, ((object)((ICustomField)customField).Value).ToString());
+                                    ListViewItem.ListViewSubItem details = new ListViewItem.ListViewSubItem(lvi, customField.Value.ToString());
                                     details.Tag = new ItemTag(null, columnName);
                                     lvi.SubItems.Add(details);
                                     details.Name = columnName;
@@ -3638,9 +3633,9 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
             {
                 for (int i = 1; i <= customFields.Count; i++)
                 {
-                    CustomField field = ((CustomField)customFields[(object)i]);
-                    string name = ((ICustomField)customFields[(object)i]).Name;
-                    object value = ((ICustomField)customFields[(object)i]).Value;
+                    CustomField field = customFields[i];
+                    string name = field.Name;
+                    object value = field.Value;
                     DataRow customRow = customDetailTable.NewRow();
                     customRow["ID"] = guid;
                     customRow["Property"] = name;
@@ -3657,12 +3652,8 @@ namespace Dralaren.GarmeNex.MSLibraryPluginBase
 
         private void APIFindInColumns(string[] columnKeys, string findString)
         {
-            DateTime start = DateTime.Now;
-
             IMSAPILoad apiload = libraryPlugin as IMSAPILoad;
             apiload.FindInColumns(columnKeys, findString, Match);
-
-            DateTime end = DateTime.Now;
         }
 
         #endregion
